@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Forms.FormBinders
+{
+    /// <summary>
+    /// Dictionary view over a stack of scopes; every member acts only on the innermost scope
+    /// pushed, and outer scopes are neither read nor written until Pop exposes them again.
+    /// </summary>
+    public class BindingContext : IDictionary<string, IBindable>
+    {
+        private Stack<Dictionary<string, IBindable>> _bindingStacks = new Stack<Dictionary<string, IBindable>>();
+
+        public BindingContext()
+        {
+            // The root scope is pushed here, so currentContext always has a dictionary to peek at
+            // until Pop removes this last one.
+            _bindingStacks.Push(new Dictionary<string, IBindable>());
+        }
+
+        Dictionary<string, IBindable> currentContext
+        {
+            get { return _bindingStacks.Peek(); }
+        }
+
+        public void Push()
+        {
+            _bindingStacks.Push(new Dictionary<string, IBindable>());
+        }
+
+        public void Pop()
+        {
+            // Popping the root scope leaves the stack empty, and any later member access throws
+            // from Peek.
+            _bindingStacks.Pop();
+        }
+
+        public void Add(string key, IBindable value)
+        {
+            // Keys are stored lower-cased but keep any "model." prefix, while ContainsKey, Remove
+            // and the indexer strip it, so "Model.Name" added here is not found by
+            // ContainsKey("Model.Name").
+            currentContext.Add(key.ToLower(), value);
+        }
+
+        public bool ContainsKey(string key)
+        {
+            // Lookup strips every "model." occurrence, not just a leading one: "model.a.model.b"
+            // becomes "a.b".
+            return currentContext.ContainsKey(key.ToLower().Replace("model.", string.Empty));
+        }
+
+        public ICollection<string> Keys
+        {
+            get { return currentContext.Keys; }
+        }
+
+        public bool Remove(string key)
+        {
+            return currentContext.Remove(key.ToLower().Replace("model.", string.Empty));
+        }
+
+        public bool TryGetValue(string key, out IBindable value)
+        {
+            // Unlike ContainsKey and the indexer, no "model." stripping happens here, so a
+            // prefixed key can fail here yet succeed through the indexer.
+            return currentContext.TryGetValue(key.ToLower(), out value);
+        }
+
+        public ICollection<IBindable> Values
+        {
+            get { return currentContext.Values; }
+        }
+
+        public IBindable this[string key]
+        {
+            get { return currentContext[key.ToLower().Replace("model.", string.Empty)]; }
+            // Setting through the indexer overwrites an existing entry, while Add throws on a
+            // duplicate key.
+            set { currentContext[key.ToLower().Replace("model.", string.Empty)] = value; }
+        }
+
+        public void Add(KeyValuePair<string, IBindable> item)
+        {
+            currentContext.Add(item.Key.ToLower(), item.Value);
+        }
+
+        public void Clear()
+        {
+            currentContext.Clear();
+        }
+
+        public bool Contains(KeyValuePair<string, IBindable> item)
+        {
+            return currentContext.Contains(new KeyValuePair<string, IBindable>(item.Key.ToLower(), item.Value));
+        }
+
+        public void CopyTo(KeyValuePair<string, IBindable>[] array, int arrayIndex)
+        {
+            ((ICollection<KeyValuePair<string, IBindable>>)currentContext).CopyTo(array, arrayIndex);
+        }
+
+        public int Count
+        {
+            get { return currentContext.Count; }
+        }
+
+        public bool IsReadOnly
+        {
+            get { return false; }
+        }
+
+        public bool Remove(KeyValuePair<string, IBindable> item)
+        {
+            // Removes by key alone; the value in the pair is not compared, unlike Contains.
+            return currentContext.Remove(item.Key.ToLower());
+        }
+
+        public IEnumerator<KeyValuePair<string, IBindable>> GetEnumerator()
+        {
+            return currentContext.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return currentContext.GetEnumerator();
+        }
+    }
+}
