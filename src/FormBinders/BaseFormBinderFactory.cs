@@ -399,7 +399,7 @@ namespace Forms.FormBinders
             dynamic result = _projections.Dequeue()(model);
 
             while (_projections.Count > 0)
-                result = Merge(_projections.Dequeue()(model), result);
+                result = ReflectionUtils.MergeTypes(_projections.Dequeue()(model), result);
 
             return result;
         }

@@ -1,6 +1,4 @@
-using Forms.Configurations;
 using Forms.Reflection;
-using Forms.Wrappers;
 using System;
 using System.Collections;
 using System.Collections.Generic;
