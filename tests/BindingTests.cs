@@ -115,6 +115,24 @@ namespace Forms.Tests
 
             Assert.Equal(0, (int)View.Mapping(writer, "Lines.2.Price")["Data"]["min"]);
             Assert.Equal(1, (int)View.Mapping(writer, "Lines.1.Price")["Data"]["min"]);
+            Assert.Equal(new[] { "#", "Lines", "Lines.*.Price", "Lines.*.Product" },
+                ((Newtonsoft.Json.Linq.JObject)View.Variable(writer, "visibleElements")).Properties().Select(q => q.Name));
+        }
+
+        [Fact]
+        public void Null_collection_properties_bind_as_empty_lists()
+        {
+            var orders = new List<Order> { new Order() };
+            using (var form = new FormBinderFactoryForList<List<Order>, Order, StringWriter>("Orders", new HtmlRenderer<StringWriter>(new StringWriter(), w => w.Write),
+                orders, new System.Collections.Hashtable(), "/orders"))
+            {
+                Assert.Equal("#.0.Lines", form.BindableRoot.GetChangeEventFor(x => x.Lines, 0, new { min = 1 }));
+            }
+
+            using (var form = View.OpenForm(new StringWriter(), orders[0]))
+            {
+                Assert.Equal("Lines", form.BindableRoot.GetChangeEventFor(x => x.Lines));
+            }
         }
 
         [Fact]
@@ -129,6 +147,8 @@ namespace Forms.Tests
                 Assert.Equal("Quantity", form.BindableRoot.GetChangeEventFor(x => (object)x.Quantity));
                 Assert.Equal("#", form.BindableRoot.GetChangeEventFor(x => x));
             }
+
+            Assert.Equal(string.Empty, new BindableObject<Order>(null, "Order", subPath: "#").ParsedPath);
         }
 
         [Fact]

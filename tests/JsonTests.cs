@@ -16,7 +16,9 @@ namespace Forms.Tests
         public void Posted_json_casts_to_the_model_and_lands_in_the_context()
         {
             var context = new BindingContext();
-            Order order = (dynamic)new DynamicJsonObject("Order", PostedOrder, "Order", context);
+            dynamic posted = new DynamicJsonObject("Order", PostedOrder, "Order", context);
+            Order order = posted;
+            DateTime afternoon = (dynamic)new DynamicJsonObject("Placed", "\"2026-12-25 15:30:00\"", "Placed", context);
 
             Assert.Equal("Ada", order.CustomerName);
             Assert.Equal(new DateTime(2026, 12, 25), order.Placed);
@@ -24,6 +26,12 @@ namespace Forms.Tests
             Assert.Equal(0, order.Quantity);
             Assert.Equal(0m, order.Discount);
             Assert.Same(order, ((BindableObject<Order>)context["Order"]).Value);
+            Assert.Equal(new DateTime(2026, 12, 25, 15, 30, 0), afternoon);
+
+            BindableObject<Order> again = posted;
+            again = posted;
+            Assert.Equal("Ada", again.Value.CustomerName);
+            Assert.Same(again, context["Order"]);
         }
 
         [Fact]
@@ -34,6 +42,7 @@ namespace Forms.Tests
             IEnumerable<OrderLine> lines = (dynamic)new DynamicJsonObject("Order.Lines", PostedLines, "Lines", context);
             BindableList<OrderLine> returns = (dynamic)new DynamicJsonObject("Order.Returns", PostedLines, null, context) { IsModel = true };
             List<OrderLine> history = (dynamic)new DynamicJsonObject("Order.History", PostedLines, "History", context);
+            string note = (dynamic)new DynamicJsonObject("Order.Note", "\"hi\"", null, context);
 
             Assert.Equal(25, order.Value.Placed.Day);
             Assert.Same(order, context["Order"]);
@@ -43,6 +52,7 @@ namespace Forms.Tests
             Assert.Same(returns, context["model"]);
             Assert.Equal(2, history.Count);
             Assert.Equal("Order.History", context["History"].OnChangeEvent);
+            Assert.Equal(note, context["Note"].Unwrapped);
         }
 
         [Fact]

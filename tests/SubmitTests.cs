@@ -17,6 +17,7 @@ namespace Forms.Tests
                 form.SubmitOnly(x => x.Address);
                 form.IgnoreFromSubmit(x => x.Address.City);
                 form.IgnoreFromSubmit(x => x.Note);
+                form.IgnoreFromSubmit(x => x.Address);
                 Assert.Throws<Exception>(() => form.SubmitOnlyWhilePreservingPaths(x => x.Lines));
             }
 

@@ -310,12 +310,12 @@ namespace Forms.FormBinders
                 // Ignored paths are rebased under the submitted property. For example, with
                 // "Order", "Order.Address.Street" becomes "Address.Street".
                 var newIgnores = from prop in ignoredProperties
-                                 where prop.StartsWith(propertyToSubmit)
+                                 where prop.StartsWith(propertyToSubmit + ".")
                                  select prop.Remove(0, propertyToSubmit.Length + 1);
 
                 ignoredProperties = new HashSet<string>(newIgnores);
 
-                var visib = _visibleElements.Where(q => q.Key.StartsWith(propertyToSubmit)).ToList();
+                var visib = _visibleElements.Where(q => q.Key == propertyToSubmit || q.Key.StartsWith(propertyToSubmit + ".")).ToList();
                 _visibleElements = new Dictionary<string, bool>();
                 foreach (var ie in visib)
                 {

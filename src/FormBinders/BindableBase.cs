@@ -74,8 +74,8 @@ namespace Forms.FormBinders
 
 		/// <summary>
 		/// A sub-path of "#" makes this resolve to the parent path. For example, actualPath
-		/// "order.lines.item" gives "order.lines", and an actualPath of exactly "#" gives an empty
-		/// string.
+		/// "order.lines.item" gives "order.lines", and an actualPath of exactly "#", or one with no
+		/// dot, gives an empty string.
 		/// </summary>
 		public string ParsedPath
 		{
@@ -87,7 +87,7 @@ namespace Forms.FormBinders
 						return string.Empty;
 
 					var lastIndex = actualPath.LastIndexOf(".");
-					return actualPath.Substring(0, lastIndex);
+					return lastIndex < 0 ? string.Empty : actualPath.Substring(0, lastIndex);
 				}
 				return actualPath;
 			}
@@ -653,7 +653,7 @@ namespace Forms.FormBinders
 				}
 				else
 				{
-					if(_relatedPaths.ContainsKey(subPath))
+					if(subPath != null && _relatedPaths.ContainsKey(subPath))
 						_relatedPaths[subPath].IsVisible = value;
 				}
 

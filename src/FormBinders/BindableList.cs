@@ -76,11 +76,16 @@ namespace Forms.FormBinders
         public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, TModel indexFor, object options = null, IEnumerable<Param> paths = null, bool merge = false)
         {
             // The index applies only for the duration of the base call and is cleared afterwards,
-            // so later calls fall back to the "*" wildcard.
+            // even when it throws, so later calls fall back to the "*" wildcard.
             currentIndex = _innerList.IndexOf(indexFor);
-            var result = base.GetChangeEventFor<TProperty>(expression, options, paths, merge);
-            currentIndex = default(int?);
-            return result;
+            try
+            {
+                return base.GetChangeEventFor<TProperty>(expression, options, paths, merge);
+            }
+            finally
+            {
+                currentIndex = default(int?);
+            }
         }
 
         /// <summary>
@@ -90,25 +95,40 @@ namespace Forms.FormBinders
         public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, int index, object options = null, IEnumerable<Param> paths = null, bool merge = false)
         {
             currentIndex = index;
-            var result = base.GetChangeEventFor<TProperty>(expression, options, paths, merge);
-            currentIndex = default(int?);
-            return result;
+            try
+            {
+                return base.GetChangeEventFor<TProperty>(expression, options, paths, merge);
+            }
+            finally
+            {
+                currentIndex = default(int?);
+            }
         }
 
         public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, TModel indexFor, Action<IBindable> options = null, bool merge = false)
         {
             currentIndex = _innerList.IndexOf(indexFor);
-            var result = base.GetChangeEventFor<TProperty>(expression, options, merge);
-            currentIndex = default(int?);
-            return result;
+            try
+            {
+                return base.GetChangeEventFor<TProperty>(expression, options, merge);
+            }
+            finally
+            {
+                currentIndex = default(int?);
+            }
         }
 
         public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, int index, Action<IBindable> options = null, bool merge = false)
         {
             currentIndex = index;
-            var result = base.GetChangeEventFor<TProperty>(expression, options, merge);
-            currentIndex = default(int?);
-            return result;
+            try
+            {
+                return base.GetChangeEventFor<TProperty>(expression, options, merge);
+            }
+            finally
+            {
+                currentIndex = default(int?);
+            }
         }
 
         public TModel this[int index]
@@ -190,7 +210,7 @@ namespace Forms.FormBinders
                     // recompile. The items are wrapped as objects, so the child list is
                     // BindableList<object>.
                     var tobj = expression.CompileAndCache().Invoke(_currentIndexFor) as IEnumerable;
-                    var collection = tobj.Cast<object>();
+                    var collection = tobj?.Cast<object>();
                     return new BindableList<object>(collection, path, mappingStore, localPath);
                 }
                 else

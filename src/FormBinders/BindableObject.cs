@@ -60,7 +60,7 @@ namespace Forms.FormBinders
                 // String is excluded so a text value stays a single object and is not split into
                 // characters.
                 var tobj = expression.CompileAndCache().Invoke(Value) as IEnumerable;
-                var collection = tobj.Cast<object>();
+                var collection = tobj?.Cast<object>();
                 return new BindableList<object>(collection, path, mappingStore, localPath);
             }
             else

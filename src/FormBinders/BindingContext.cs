@@ -38,10 +38,8 @@ namespace Forms.FormBinders
 
         public void Add(string key, IBindable value)
         {
-            // Keys are stored lower-cased but keep any "model." prefix, while ContainsKey, Remove
-            // and the indexer strip it, so "Model.Name" added here is not found by
-            // ContainsKey("Model.Name").
-            currentContext.Add(key.ToLower(), value);
+            // Keys are stored lower-cased and without "model.", as every lookup strips it.
+            currentContext.Add(key.ToLower().Replace("model.", string.Empty), value);
         }
 
         public bool ContainsKey(string key)
@@ -63,9 +61,7 @@ namespace Forms.FormBinders
 
         public bool TryGetValue(string key, out IBindable value)
         {
-            // Unlike ContainsKey and the indexer, no "model." stripping happens here, so a
-            // prefixed key can fail here yet succeed through the indexer.
-            return currentContext.TryGetValue(key.ToLower(), out value);
+            return currentContext.TryGetValue(key.ToLower().Replace("model.", string.Empty), out value);
         }
 
         public ICollection<IBindable> Values
@@ -83,7 +79,7 @@ namespace Forms.FormBinders
 
         public void Add(KeyValuePair<string, IBindable> item)
         {
-            currentContext.Add(item.Key.ToLower(), item.Value);
+            currentContext.Add(item.Key.ToLower().Replace("model.", string.Empty), item.Value);
         }
 
         public void Clear()
@@ -93,7 +89,7 @@ namespace Forms.FormBinders
 
         public bool Contains(KeyValuePair<string, IBindable> item)
         {
-            return currentContext.Contains(new KeyValuePair<string, IBindable>(item.Key.ToLower(), item.Value));
+            return currentContext.Contains(new KeyValuePair<string, IBindable>(item.Key.ToLower().Replace("model.", string.Empty), item.Value));
         }
 
         public void CopyTo(KeyValuePair<string, IBindable>[] array, int arrayIndex)
@@ -114,7 +110,7 @@ namespace Forms.FormBinders
         public bool Remove(KeyValuePair<string, IBindable> item)
         {
             // Removes by key alone; the value in the pair is not compared, unlike Contains.
-            return currentContext.Remove(item.Key.ToLower());
+            return currentContext.Remove(item.Key.ToLower().Replace("model.", string.Empty));
         }
 
         public IEnumerator<KeyValuePair<string, IBindable>> GetEnumerator()

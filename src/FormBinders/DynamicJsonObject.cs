@@ -10,7 +10,8 @@ namespace Forms.FormBinders
 {
     /// <summary>
     /// Dynamic wrapper over raw JSON text that deserializes on cast and registers the bindable
-    /// result in the shared context under SubPath, or under "model" when IsModel is set.
+    /// result in the shared context under SubPath (without one, the text after the last dot of
+    /// FullPath), or under "model" when IsModel is set.
     /// </summary>
     public class DynamicJsonObject : DynamicObject
     {
@@ -139,7 +140,7 @@ namespace Forms.FormBinders
                     "dd/MM/yyyy",
                     "M/d/yyyy",
                     "dd.MM.yyyy",
-                    "yyyy-MM-dd hh:mm:ss",
+                    "yyyy-MM-dd HH:mm:ss",
                     "ddd dd MMM yyyy h:mm tt zzz",
                     "MMM ddd d HH:mm yyyy",
                     "M d h:mm yy",
@@ -193,6 +194,8 @@ namespace Forms.FormBinders
         {
             try
             {
+                // A value parsed by an earlier conversion may be of another type, so it is not reused.
+                _parsedResult = null;
                 // Any generic collection interface target produces a BindableList, which must then
                 // be assignable to the requested type or the cast binder fails.
                 if (IsSameAsGenericTypes(binder, typeof (BindableList<>), typeof (IEnumerable<>),
@@ -218,13 +221,11 @@ namespace Forms.FormBinders
                 {
                     if (IsModel)
                     {   
-                        // Add throws on a duplicate key; that throw is caught below and turns the
-                        // whole conversion into a false result, even though the value was already
-                        // parsed.
-                        _context.Add("model", result as IBindable);
+                        // A later conversion replaces the entry registered by an earlier one.
+                        _context["model"] = result as IBindable;
                     }
                     else
-                        _context.Add(_subPath, result as IBindable);
+                        _context[(result as IBindable).Name] = result as IBindable;
 
                 }
                 else
@@ -242,10 +243,10 @@ namespace Forms.FormBinders
                     }
                     if (IsModel)
                     {
-                        _context.Add("model", returnValue as IBindable);
+                        _context["model"] = returnValue as IBindable;
                     }
                     else
-                        _context.Add(_subPath, returnValue as IBindable);
+                        _context[(returnValue as IBindable).Name] = returnValue as IBindable;
                 }
 
                 return true;

@@ -27,9 +27,9 @@ namespace Forms.FormBinders
         public MappingStore(string propName, IDictionary<string, IMappingStore> otherMappings)
         {
             _otherMappings = otherMappings;
-            // Runs of two or more digits become "*": "Lines.12.Price" becomes "Lines.*.Price",
-            // while "Lines.3.Price" is left as it is.
-            this.propName = Regex.Replace(propName, @"[0-9]{2,}", "*");
+            // Index segments become "*": "Lines.3.Price" and "Lines.12.Price" become
+            // "Lines.*.Price".
+            this.propName = Regex.Replace(propName, @"\b[0-9]+\b", "*");
         }
 
         public string MasterPath { get { return propName; } }
@@ -195,13 +195,13 @@ namespace Forms.FormBinders
         /// </summary>
         public void Add(string key, IMappingStore value)
         {
-            var actualKey = Regex.Replace(key, @"[0-9]{2,}", "*");
+            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
             _otherMappings.Add(actualKey, value);
         }
 
         public bool ContainsKey(string key)
         {
-            var actualKey = Regex.Replace(key, @"[0-9]{2,}", "*");
+            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
             return _otherMappings.ContainsKey(actualKey);
         }
 
@@ -215,13 +215,13 @@ namespace Forms.FormBinders
 
         public bool Remove(string key)
         {
-            var actualKey = Regex.Replace(key, @"[0-9]{2,}", "*");
+            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
             return _otherMappings.Remove(actualKey);
         }
 
         public bool TryGetValue(string key, out IMappingStore value)
         {
-            var actualKey = Regex.Replace(key, @"[0-9]{2,}", "*");
+            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
             return _otherMappings.TryGetValue(actualKey, out value);
         }
 
@@ -234,12 +234,12 @@ namespace Forms.FormBinders
         {
             get
             {
-                var actualKey = Regex.Replace(key, @"[0-9]{2,}", "*");
+                var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
                 return _otherMappings[actualKey];
             }
             set
             {
-                var actualKey = Regex.Replace(key, @"[0-9]{2,}", "*");
+                var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
                 _otherMappings[actualKey] = value;
             }
         }
@@ -271,7 +271,7 @@ namespace Forms.FormBinders
 
         public bool Remove(KeyValuePair<string, IMappingStore> item)
         {
-            return _otherMappings.Remove(item.Key);
+            return Remove(item.Key);
         }
 
         IEnumerator<KeyValuePair<string, IMappingStore>> IEnumerable<KeyValuePair<string, IMappingStore>>.GetEnumerator()
