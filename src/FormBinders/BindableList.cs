@@ -73,19 +73,26 @@ namespace Forms.FormBinders
             return this;
         }
 
-        public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, TModel indexFor, object options = null, IEnumerable<Param> paths = null, bool merge = false)
+        /// <summary>
+        /// The index applies only for the duration of the call and is cleared afterwards, even
+        /// when it throws, so later calls fall back to the "*" wildcard.
+        /// </summary>
+        private string withCurrentIndex(int index, Func<string> getChangeEvent)
         {
-            // The index applies only for the duration of the base call and is cleared afterwards,
-            // even when it throws, so later calls fall back to the "*" wildcard.
-            currentIndex = _innerList.IndexOf(indexFor);
+            currentIndex = index;
             try
             {
-                return base.GetChangeEventFor<TProperty>(expression, options, paths, merge);
+                return getChangeEvent();
             }
             finally
             {
                 currentIndex = default(int?);
             }
+        }
+
+        public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, TModel indexFor, object options = null, IEnumerable<Param> paths = null, bool merge = false)
+        {
+            return withCurrentIndex(_innerList.IndexOf(indexFor), () => base.GetChangeEventFor<TProperty>(expression, options, paths, merge));
         }
 
         /// <summary>
@@ -94,41 +101,17 @@ namespace Forms.FormBinders
         /// </summary>
         public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, int index, object options = null, IEnumerable<Param> paths = null, bool merge = false)
         {
-            currentIndex = index;
-            try
-            {
-                return base.GetChangeEventFor<TProperty>(expression, options, paths, merge);
-            }
-            finally
-            {
-                currentIndex = default(int?);
-            }
+            return withCurrentIndex(index, () => base.GetChangeEventFor<TProperty>(expression, options, paths, merge));
         }
 
         public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, TModel indexFor, Action<IBindable> options = null, bool merge = false)
         {
-            currentIndex = _innerList.IndexOf(indexFor);
-            try
-            {
-                return base.GetChangeEventFor<TProperty>(expression, options, merge);
-            }
-            finally
-            {
-                currentIndex = default(int?);
-            }
+            return withCurrentIndex(_innerList.IndexOf(indexFor), () => base.GetChangeEventFor<TProperty>(expression, options, merge));
         }
 
         public string GetChangeEventFor<TProperty>(Expression<Func<TModel, TProperty>> expression, int index, Action<IBindable> options = null, bool merge = false)
         {
-            currentIndex = index;
-            try
-            {
-                return base.GetChangeEventFor<TProperty>(expression, options, merge);
-            }
-            finally
-            {
-                currentIndex = default(int?);
-            }
+            return withCurrentIndex(index, () => base.GetChangeEventFor<TProperty>(expression, options, merge));
         }
 
         public TModel this[int index]

@@ -24,6 +24,14 @@ namespace Forms.FormBinders
             get { return _bindingStacks.Peek(); }
         }
 
+        /// <summary>
+        /// Keys are stored and looked up lower-cased and without "model.".
+        /// </summary>
+        private static string keyFor(string key)
+        {
+            return key.ToLower().Replace("model.", string.Empty);
+        }
+
         public void Push()
         {
             _bindingStacks.Push(new Dictionary<string, IBindable>());
@@ -38,15 +46,14 @@ namespace Forms.FormBinders
 
         public void Add(string key, IBindable value)
         {
-            // Keys are stored lower-cased and without "model.", as every lookup strips it.
-            currentContext.Add(key.ToLower().Replace("model.", string.Empty), value);
+            currentContext.Add(keyFor(key), value);
         }
 
         public bool ContainsKey(string key)
         {
             // Lookup strips every "model." occurrence, not just a leading one: "model.a.model.b"
             // becomes "a.b".
-            return currentContext.ContainsKey(key.ToLower().Replace("model.", string.Empty));
+            return currentContext.ContainsKey(keyFor(key));
         }
 
         public ICollection<string> Keys
@@ -56,12 +63,12 @@ namespace Forms.FormBinders
 
         public bool Remove(string key)
         {
-            return currentContext.Remove(key.ToLower().Replace("model.", string.Empty));
+            return currentContext.Remove(keyFor(key));
         }
 
         public bool TryGetValue(string key, out IBindable value)
         {
-            return currentContext.TryGetValue(key.ToLower().Replace("model.", string.Empty), out value);
+            return currentContext.TryGetValue(keyFor(key), out value);
         }
 
         public ICollection<IBindable> Values
@@ -71,15 +78,15 @@ namespace Forms.FormBinders
 
         public IBindable this[string key]
         {
-            get { return currentContext[key.ToLower().Replace("model.", string.Empty)]; }
+            get { return currentContext[keyFor(key)]; }
             // Setting through the indexer overwrites an existing entry, while Add throws on a
             // duplicate key.
-            set { currentContext[key.ToLower().Replace("model.", string.Empty)] = value; }
+            set { currentContext[keyFor(key)] = value; }
         }
 
         public void Add(KeyValuePair<string, IBindable> item)
         {
-            currentContext.Add(item.Key.ToLower().Replace("model.", string.Empty), item.Value);
+            currentContext.Add(keyFor(item.Key), item.Value);
         }
 
         public void Clear()
@@ -89,7 +96,7 @@ namespace Forms.FormBinders
 
         public bool Contains(KeyValuePair<string, IBindable> item)
         {
-            return currentContext.Contains(new KeyValuePair<string, IBindable>(item.Key.ToLower().Replace("model.", string.Empty), item.Value));
+            return currentContext.Contains(new KeyValuePair<string, IBindable>(keyFor(item.Key), item.Value));
         }
 
         public void CopyTo(KeyValuePair<string, IBindable>[] array, int arrayIndex)
@@ -110,7 +117,7 @@ namespace Forms.FormBinders
         public bool Remove(KeyValuePair<string, IBindable> item)
         {
             // Removes by key alone; the value in the pair is not compared, unlike Contains.
-            return currentContext.Remove(item.Key.ToLower().Replace("model.", string.Empty));
+            return currentContext.Remove(keyFor(item.Key));
         }
 
         public IEnumerator<KeyValuePair<string, IBindable>> GetEnumerator()

@@ -29,7 +29,12 @@ namespace Forms.FormBinders
             _otherMappings = otherMappings;
             // Index segments become "*": "Lines.3.Price" and "Lines.12.Price" become
             // "Lines.*.Price".
-            this.propName = Regex.Replace(propName, @"\b[0-9]+\b", "*");
+            this.propName = normalize(propName);
+        }
+
+        private static string normalize(string path)
+        {
+            return Regex.Replace(path, @"\b[0-9]+\b", "*");
         }
 
         public string MasterPath { get { return propName; } }
@@ -195,13 +200,13 @@ namespace Forms.FormBinders
         /// </summary>
         public void Add(string key, IMappingStore value)
         {
-            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
+            var actualKey = normalize(key);
             _otherMappings.Add(actualKey, value);
         }
 
         public bool ContainsKey(string key)
         {
-            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
+            var actualKey = normalize(key);
             return _otherMappings.ContainsKey(actualKey);
         }
 
@@ -215,13 +220,13 @@ namespace Forms.FormBinders
 
         public bool Remove(string key)
         {
-            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
+            var actualKey = normalize(key);
             return _otherMappings.Remove(actualKey);
         }
 
         public bool TryGetValue(string key, out IMappingStore value)
         {
-            var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
+            var actualKey = normalize(key);
             return _otherMappings.TryGetValue(actualKey, out value);
         }
 
@@ -234,12 +239,12 @@ namespace Forms.FormBinders
         {
             get
             {
-                var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
+                var actualKey = normalize(key);
                 return _otherMappings[actualKey];
             }
             set
             {
-                var actualKey = Regex.Replace(key, @"\b[0-9]+\b", "*");
+                var actualKey = normalize(key);
                 _otherMappings[actualKey] = value;
             }
         }
