@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Forms.FormBinders;
 using System;
 
 namespace Forms.FormBinders
