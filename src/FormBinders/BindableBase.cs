@@ -157,13 +157,13 @@ namespace Forms.FormBinders
 		/// </summary>
 		public BindableList<TProperty> GetBindableFor<TProperty>(Expression<Func<TModel, ICollection<TProperty>>> expression, object options = null, IEnumerable<Param> paths = null, bool merge = false)
 		{
-			var propPath = this.propertyPathTemplate<ICollection<TProperty>>(expression);
+			var propPath = propertyPathTemplate(expression);
 			return getChildBindableList(expression, options, paths, merge, propPath);
 		}
 
 		public BindableList<TProperty> GetBindableFor<TProperty>(Expression<Func<TModel, IList<TProperty>>> expression, object options = null, IEnumerable<Param> paths = null, bool merge = false)
 		{
-			var propPath = this.propertyPathTemplate<IList<TProperty>>(expression);
+			var propPath = propertyPathTemplate(expression);
 			return getChildBindableList(expression, options, paths, merge, propPath);
 		}
 
@@ -175,31 +175,31 @@ namespace Forms.FormBinders
 
 		public BindableList<TProperty> GetBindableFor<TProperty>(Expression<Func<TModel, ISet<TProperty>>> expression, object options = null, IEnumerable<Param> paths = null, bool merge = false)
 		{
-			var propPath = this.propertyPathTemplate<ISet<TProperty>>(expression);
+			var propPath = propertyPathTemplate(expression);
 			return getChildBindableList(expression, options, paths, merge, propPath);
 		}
 
 		public BindableList<TProperty> GetBindableFor<TProperty>(Expression<Func<TModel, List<TProperty>>> expression, object options = null, IEnumerable<Param> paths = null, bool merge = false)
 		{
-			var propPath = this.propertyPathTemplate<List<TProperty>>(expression);
+			var propPath = propertyPathTemplate(expression);
 			return getChildBindableList(expression, options, paths, merge, propPath);
 		}
 
 		public BindableList<TProperty> GetBindableFor<TProperty>(Expression<Func<TModel, HashSet<TProperty>>> expression, object options = null, IEnumerable<Param> paths = null, bool merge = false)
 		{
-			var propPath = this.propertyPathTemplate<HashSet<TProperty>>(expression);
+			var propPath = propertyPathTemplate(expression);
 			return getChildBindableList(expression, options, paths, merge, propPath);
 		}
 
 		public BindableList<TProperty> GetBindableFor<TProperty>(Expression<Func<TModel, IReadOnlyCollection<TProperty>>> expression, object options = null, IEnumerable<Param> paths = null, bool merge = false)
 		{
-			var propPath = propertyPathTemplate(expression); ;
+			var propPath = propertyPathTemplate(expression);
 			return getChildBindableList(expression, options, paths, merge, propPath);
 		}
 
 		public BindableList<TProperty> GetBindableFor<TProperty>(Expression<Func<TModel, IReadOnlyList<TProperty>>> expression, object options = null, IEnumerable<Param> paths = null, bool merge = false)
 		{
-			var propPath = propertyPathTemplate(expression); ;
+			var propPath = propertyPathTemplate(expression);
 			return getChildBindableList(expression, options, paths, merge, propPath);
 		}
 
@@ -583,7 +583,7 @@ namespace Forms.FormBinders
 			if (bindedOptions != null)
 				store.AddMapping(AvailableActions, RelatedPaths, bindedOptions, actualPath, IsVisible);
 		}
-		#region implementerd props
+		#region implemented props
 		public abstract IEnumerable<Action> AvailableActions { get; }
 
 		/// <summary>
