@@ -23,7 +23,7 @@ namespace Forms.FormBinders
         /// Throws if currentIndex is null, so every caller checks HasValue first. An index of -1 or
         /// one past the end throws ArgumentOutOfRangeException here.
         /// </summary>
-        private TModel _currentIndexFor => _innerList[currentIndex.Value];
+        private TModel _currentItem => _innerList[currentIndex.Value];
 
         public BindableList(IEnumerable<TModel> list, string path, IMappingStore mappingStore = null, string subPath = null, bool isVisible = false)
             : base(path, false, mappingStore, subPath, isVisible)
@@ -192,14 +192,14 @@ namespace Forms.FormBinders
                     // The compiled delegate is cached per expression, so repeated bindings do not
                     // recompile. The items are wrapped as objects, so the child list is
                     // BindableList<object>.
-                    var tobj = expression.CompileAndCache().Invoke(_currentIndexFor) as IEnumerable;
-                    var collection = tobj?.Cast<object>();
+                    var items = expression.CompileAndCache().Invoke(_currentItem) as IEnumerable;
+                    var collection = items?.Cast<object>();
                     return new BindableList<object>(collection, path, mappingStore, localPath);
                 }
                 else
                 {
-                    object tobj = expression.CompileAndCache().Invoke(_currentIndexFor);
-                    return new BindableObject<object>(tobj, path, mappingStore, localPath);
+                    object propertyValue = expression.CompileAndCache().Invoke(_currentItem);
+                    return new BindableObject<object>(propertyValue, path, mappingStore, localPath);
                 }
             }
             else
@@ -229,7 +229,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -245,7 +245,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -261,7 +261,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -277,7 +277,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -293,7 +293,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -309,7 +309,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -325,7 +325,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -341,7 +341,7 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var collection = expression.CompileAndCache().Invoke(_currentIndexFor);
+                var collection = expression.CompileAndCache().Invoke(_currentItem);
                 return new BindableList<TProperty>(collection, path, mappingStore, localPath);
             }
             else
@@ -361,8 +361,8 @@ namespace Forms.FormBinders
                 localPath = "#";
             if (currentIndex.HasValue)
             {
-                var tobj = expression.CompileAndCache().Invoke(_currentIndexFor);
-                return new BindableObject<TProperty>(tobj, path, mappingStore, localPath);
+                var propertyValue = expression.CompileAndCache().Invoke(_currentItem);
+                return new BindableObject<TProperty>(propertyValue, path, mappingStore, localPath);
             }
             else
             {

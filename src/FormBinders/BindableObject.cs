@@ -59,14 +59,14 @@ namespace Forms.FormBinders
             {
                 // String is excluded so a text value stays a single object and is not split into
                 // characters.
-                var tobj = expression.CompileAndCache().Invoke(Value) as IEnumerable;
-                var collection = tobj?.Cast<object>();
+                var items = expression.CompileAndCache().Invoke(Value) as IEnumerable;
+                var collection = items?.Cast<object>();
                 return new BindableList<object>(collection, path, mappingStore, localPath);
             }
             else
             {
-                object tobj = expression.CompileAndCache().Invoke(Value);
-                return new BindableObject<object>(tobj, path, mappingStore, localPath);
+                object propertyValue = expression.CompileAndCache().Invoke(Value);
+                return new BindableObject<object>(propertyValue, path, mappingStore, localPath);
             }
         }
 
@@ -137,8 +137,8 @@ namespace Forms.FormBinders
             if (localPath == string.Empty)
                 localPath = subPath;
 
-            var tobj = expression.CompileAndCache().Invoke(Value);
-            return new BindableObject<TProperty>(tobj, path, mappingStore, localPath);
+            var propertyValue = expression.CompileAndCache().Invoke(Value);
+            return new BindableObject<TProperty>(propertyValue, path, mappingStore, localPath);
         }
 
         /// <summary>
