@@ -171,11 +171,11 @@ namespace Forms.FormBinders
         /// </summary>
         public void IgnoreFromSubmit<TProperty>(Expression<Func<TModel, TProperty>> expression, bool ignoreAllProperties = false)
         {
-            string _propName = ReflectionUtils.GetFullPropertyName(expression);
-            ignoredProperties.Add(_propName);
+            string propName = ReflectionUtils.GetFullPropertyName(expression);
+            ignoredProperties.Add(propName);
             if (ignoreAllProperties)
                 foreach (var iprop in typeof(TProperty).GetProperties())
-                    ignoredProperties.Add(string.Format("{0}.{1}", _propName, iprop.Name));
+                    ignoredProperties.Add(string.Format("{0}.{1}", propName, iprop.Name));
         }
 
         /// <summary>
@@ -183,21 +183,21 @@ namespace Forms.FormBinders
         /// </summary>
         public void IgnoreFromSubmit<TProperty>(Expression<Func<TModel, IEnumerable<TProperty>>> expression, bool ignoreAllProperties = false)
         {
-            string _propName = ReflectionUtils.GetGenericFullPropertyName(expression);
-            ignoredProperties.Add(_propName);
+            string propName = ReflectionUtils.GetGenericFullPropertyName(expression);
+            ignoredProperties.Add(propName);
             if (ignoreAllProperties)
                 foreach (var iprop in typeof(TProperty).GetProperties())
-                    ignoredProperties.Add(string.Format("{0}.*.{1}", _propName, iprop.Name));
+                    ignoredProperties.Add(string.Format("{0}.*.{1}", propName, iprop.Name));
         }
 
 
         public void IgnoreFromSubmit<TProperty>(Expression<Func<TModel, ICollection<TProperty>>> expression, bool ignoreAllProperties = false)
         {
-            string _propName = ReflectionUtils.GetGenericFullPropertyName(expression);
-            ignoredProperties.Add(_propName);
+            string propName = ReflectionUtils.GetGenericFullPropertyName(expression);
+            ignoredProperties.Add(propName);
             if (ignoreAllProperties)
                 foreach (var iprop in typeof(TProperty).GetProperties())
-                    ignoredProperties.Add(string.Format("{0}.*.{1}", _propName, iprop.Name));
+                    ignoredProperties.Add(string.Format("{0}.*.{1}", propName, iprop.Name));
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace Forms.FormBinders
         /// <summary>
         /// Visibility per master path is an OR across stores. Once true, it stays true.
         /// </summary>
-        private  void isElementVisible(IMappingStore store)
+        private  void recordElementVisibility(IMappingStore store)
         {
             if (_visibleElements.ContainsKey(store.MasterPath))
             {
@@ -302,7 +302,7 @@ namespace Forms.FormBinders
             foreach (var kvp in _mappings)
             {
                 kvp.Value.RegisterMapping(hashSet);
-                isElementVisible(kvp.Value);
+                recordElementVisibility(kvp.Value);
             }
 
             if (propertyToSubmit != null)
