@@ -26,10 +26,10 @@ namespace Forms.FormBinders
         /// Generic method instances are built once per element type and shared across all instances
         /// and threads.
         /// </summary>
-        private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForBindableLists = new ConcurrentDictionary<Type, MethodInfo>();
-        private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForBindableObjects = new ConcurrentDictionary<Type, MethodInfo>();
-        private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForRawValues = new ConcurrentDictionary<Type, MethodInfo>();
-        private static ConcurrentDictionary<Type, MethodInfo> _cachedDelegatesForRawLists = new ConcurrentDictionary<Type, MethodInfo>();
+        private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForBindableLists = new ConcurrentDictionary<Type, MethodInfo>();
+        private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForBindableObjects = new ConcurrentDictionary<Type, MethodInfo>();
+        private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForRawValues = new ConcurrentDictionary<Type, MethodInfo>();
+        private static ConcurrentDictionary<Type, MethodInfo> _cachedMethodsForRawLists = new ConcurrentDictionary<Type, MethodInfo>();
 
         public string SubPath
         {
@@ -190,7 +190,7 @@ namespace Forms.FormBinders
             return ConvertJsonToObject(binder.Type, out result);
         }
 
-        public bool ConvertJsonToObject(Type binder, out object result)
+        public bool ConvertJsonToObject(Type targetType, out object result)
         {
             try
             {
@@ -198,55 +198,55 @@ namespace Forms.FormBinders
                 _parsedResult = null;
                 // Any generic collection interface target produces a BindableList, which must then
                 // be assignable to the requested type or the cast binder fails.
-                if (IsSameAsGenericTypes(binder, typeof (BindableList<>), typeof (IEnumerable<>),
+                if (IsSameAsGenericTypes(targetType, typeof (BindableList<>), typeof (IEnumerable<>),
                     typeof (ICollection<>), typeof (IReadOnlyCollection<>),
                     typeof (IReadOnlyList<>), typeof (IList<>), typeof (ISet<>)))
                 {
-                    result = convertToBindableList(binder);
+                    result = convertToBindableList(targetType);
                 }
-                else if (IsSameAsGenericType(typeof (BindableObject<>), binder))
+                else if (IsSameAsGenericType(typeof (BindableObject<>), targetType))
                 {
-                    result = convertToBindableObject(binder, true);
+                    result = convertToBindableObject(targetType, true);
                 }
                 else
                 {
                     JsonSerializerSettings settings = getSettings();
-                    result = JsonConvert.DeserializeObject(_rawValue, binder, settings);
+                    result = JsonConvert.DeserializeObject(_rawValue, targetType, settings);
                 }
 
                 // Caching the parsed value lets the wrappers built below reuse it instead of
                 // deserializing the raw text a second time.
                 _parsedResult = result;
-                if (result is IBindable)
+                if (result is IBindable bindable)
                 {
                     if (IsModel)
                     {   
                         // A later conversion replaces the entry registered by an earlier one.
-                        _context["model"] = result as IBindable;
+                        _context["model"] = bindable;
                     }
                     else
-                        _context[(result as IBindable).Name] = result as IBindable;
+                        _context[bindable.Name] = bindable;
 
                 }
                 else
                 {
-                    object returnValue = null;
+                    IBindable returnValue;
                     // A plain List or HashSet result is also wrapped as a bindable list for the
                     // context, while the caller still receives the unwrapped value.
-                    if (IsSameAsGenericTypes(binder, typeof (List<>), typeof (HashSet<>)))
+                    if (IsSameAsGenericTypes(targetType, typeof (List<>), typeof (HashSet<>)))
                     {
-                        returnValue = convertToBindableList(binder);
+                        returnValue = convertToBindableList(targetType) as IBindable;
                     }
                     else
                     {
-                        returnValue = convertToBindableObject(binder, false);
+                        returnValue = convertToBindableObject(targetType, false) as IBindable;
                     }
                     if (IsModel)
                     {
-                        _context["model"] = returnValue as IBindable;
+                        _context["model"] = returnValue;
                     }
                     else
-                        _context[(returnValue as IBindable).Name] = returnValue as IBindable;
+                        _context[returnValue.Name] = returnValue;
                 }
 
                 return true;
@@ -259,64 +259,57 @@ namespace Forms.FormBinders
             }
         }
 
-        private object convertToBindableObject(Type binder, bool isBindable)
+        private object convertToBindableObject(Type targetType, bool isBindable)
         {
-            object result;
-            Type argumentType = null;
-            if (isBindable && binder.IsGenericType)
+            Type argumentType;
+            if (isBindable && targetType.IsGenericType)
             {
-                var typeArgument = binder.GetGenericArguments();
+                var typeArguments = targetType.GetGenericArguments();
                 // For BindableObject<T>, the wrapper is built around T; a multi-argument generic
                 // falls back to the type itself.
-                argumentType = typeArgument.Length == 1 ? binder.GetGenericArguments()[0] : binder;
+                argumentType = typeArguments.Length == 1 ? typeArguments[0] : targetType;
             }
             else
             {
-                argumentType = binder;
+                argumentType = targetType;
             }
            
-            var castType = _cachedDelegatesForBindableObjects.GetOrAdd(argumentType, f =>
+            var createBindable = _cachedMethodsForBindableObjects.GetOrAdd(argumentType, f =>
             {
                 return typeof(DynamicJsonObject).GetMethod("CreateBindableObject", BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f);
             });
 
-            var convertType = _cachedDelegatesForRawValues.GetOrAdd(argumentType, f =>
+            var convertRawValue = _cachedMethodsForRawValues.GetOrAdd(argumentType, f =>
             {
                 return typeof(DynamicJsonObject).GetMethod("ConvertRawValues", BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f);
             });
 
             // When a value was already parsed it is wrapped directly; the raw text is deserialized
             // only if the parse produced null or none was done yet.
-            var obj = _parsedResult != null ? _parsedResult : convertType.Invoke(null, new object[] { _rawValue });
-            result = castType.Invoke(null, new object[] { obj, _fullPath, _subPath, isVisible });
-            
-            return result;
+            var obj = _parsedResult != null ? _parsedResult : convertRawValue.Invoke(null, new object[] { _rawValue });
+            return createBindable.Invoke(null, new object[] { obj, _fullPath, _subPath, isVisible });
         }
 
 
-        private object convertToBindableList(Type binder)
+        private object convertToBindableList(Type targetType)
         {
-            object result;
-            Type argumentType = null;
-            var typeArgument = binder.GetGenericArguments();
+            var typeArguments = targetType.GetGenericArguments();
             // A non-generic target or one with several type arguments is used as the element type
             // itself.
-            argumentType = typeArgument.Length == 1 ? binder.GetGenericArguments()[0] : binder;
+            var argumentType = typeArguments.Length == 1 ? typeArguments[0] : targetType;
 
-            var castType = _cachedDelegatesForBindableLists.GetOrAdd(argumentType, f =>
+            var createBindable = _cachedMethodsForBindableLists.GetOrAdd(argumentType, f =>
             {
                 return typeof(DynamicJsonObject).GetMethod("CreateBindableList", BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f);
             });
 
-            var convertType = _cachedDelegatesForRawLists.GetOrAdd(argumentType, f =>
+            var convertRawValue = _cachedMethodsForRawLists.GetOrAdd(argumentType, f =>
             {
                 return typeof(DynamicJsonObject).GetMethod("ConvertRawValuesToList", BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(f);
             });
 
-            var obj = _parsedResult != null ? _parsedResult : convertType.Invoke(null, new object[] { _rawValue });
-            result = castType.Invoke(null, new object[] { obj, _fullPath, _subPath, isVisible });
-
-            return result;
+            var obj = _parsedResult != null ? _parsedResult : convertRawValue.Invoke(null, new object[] { _rawValue });
+            return createBindable.Invoke(null, new object[] { obj, _fullPath, _subPath, isVisible });
         }
 
     }
