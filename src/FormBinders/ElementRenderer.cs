@@ -45,7 +45,7 @@ namespace Forms.FormBinders
         /// Returns the full and local property names of the expression, in that order, using "#"
         /// for either one when it comes back empty.
         /// </summary>
-        private Tuple<string, string> getSubPath<Property>(Expression<Func<TUnwrappedModel, Property>> expression)
+        private Tuple<string, string> getSubPath<TProperty>(Expression<Func<TUnwrappedModel, TProperty>> expression)
         {
             var localName = ReflectionUtils.GetLocalPropertyName(expression);
             if (localName == string.Empty) localName = "#";
@@ -73,7 +73,7 @@ namespace Forms.FormBinders
         /// Returns the mapping store for the sub path under the root, creating and registering one
         /// if none exists. With root "Order" and sub path "Total", the full path is "Order.Total".
         /// </summary>
-        private void getBindingContext(string subPath, out string fullPath, out IMappingStore store)
+        private void getMappingStore(string subPath, out string fullPath, out IMappingStore store)
         {
             fullPath = hasRoot ? $"{_root}.{subPath}" : subPath;
             store = null;
@@ -323,55 +323,55 @@ namespace Forms.FormBinders
         /// Bindables selected from the unwrapped model are resolved through the root bindable
         /// rather than the binding context or the unused bin.
         /// </summary>
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, TProperty2>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, TProperty>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, ICollection<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, ICollection<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, IEnumerable<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, IEnumerable<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, IList<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, IList<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, ISet<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, ISet<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, List<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, List<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, HashSet<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, HashSet<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, IReadOnlyCollection<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, IReadOnlyCollection<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
         }
 
-        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty2>(Expression<Func<TUnwrappedModel, IReadOnlyList<TProperty2>>> expression)
+        public ElementRenderer<TModel, TUnwrappedModel, THtmlRenderer> ThenBind<TProperty>(Expression<Func<TUnwrappedModel, IReadOnlyList<TProperty>>> expression)
         {
             var child = _bindableRoot.GetBindableFor(expression);
             return AddBindable(child);
@@ -382,58 +382,58 @@ namespace Forms.FormBinders
         /// throws if none or more than one match, and the "as" cast returns null if the match is of
         /// another type.
         /// </summary>
-        public BindableObject<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, TProperty2>> expression)
+        public BindableObject<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, TProperty>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableObject<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableObject<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, ICollection<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, ICollection<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, IList<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, IList<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, IEnumerable<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, IEnumerable<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, List<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, List<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, HashSet<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, HashSet<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, ISet<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, ISet<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, IReadOnlyCollection<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, IReadOnlyCollection<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
-        public BindableList<TProperty2> GetBindable<TProperty2>(Expression<Func<TUnwrappedModel, IReadOnlyList<TProperty2>>> expression)
+        public BindableList<TProperty> GetBindable<TProperty>(Expression<Func<TUnwrappedModel, IReadOnlyList<TProperty>>> expression)
         {
             var expectedPath = _bindableRoot.GetChangeEventFor(expression);
-            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty2>;
+            return bindables.Single(q => q.OnChangeEvent == expectedPath) as BindableList<TProperty>;
         }
 
         /// <summary>
