@@ -12,7 +12,7 @@ namespace Forms.FormBinders
         /// <summary>
         /// System.Action is spelled out because Action alone means the enum here.
         /// </summary>
-        void ConfigureUsing(System.Action<IMappingStore> store);
+        void ConfigureUsing(System.Action<IMappingStore> configurator);
         void AddMapping(IEnumerable<Action> action, IEnumerable<Param> @params, object data, string actualPropName, bool isVisible);
         bool IsVisible { get; set; }
     }

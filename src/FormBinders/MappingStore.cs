@@ -59,9 +59,9 @@ namespace Forms.FormBinders
 
 
         
-        public void ConfigureUsing(Action<IMappingStore> store)
+        public void ConfigureUsing(Action<IMappingStore> configurator)
         {
-            configurators.Add(store);
+            configurators.Add(configurator);
         }
 
         /// <summary>
